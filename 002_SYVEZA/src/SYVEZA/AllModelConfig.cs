@@ -86,4 +86,12 @@ namespace	SYVEZA
 		Server	=	1,
 		Service	=	2
 	}
+
+	internal enum ConnectionType : int
+	{
+	}
+
+	public enum AgentConfigProtocol : int
+	{
+	}
 }

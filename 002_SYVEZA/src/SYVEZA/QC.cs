@@ -435,7 +435,7 @@ namespace SYVEZA
                             if (data.detect)
                             {
                                 buffer[0] = 0xFF;
-                                buffer[1] = (byte)(QuickConfigVerb.QC_Ident);
+                                buffer[1] = (byte)(QuickConfigVerb.QC_ClientIdent);
 
                                 BitConverter.GetBytes(data.serverchallenge).CopyTo(buffer, 2);
 
@@ -446,7 +446,7 @@ namespace SYVEZA
                             else
                             {
                                 buffer[0] = 0xFF;
-                                buffer[1] = (byte)QuickConfigVerb.QC_Ack;
+                                buffer[1] = (byte)QuickConfigVerb.QC_ClientISeeYou;
 
                                 sock.SendTo(buffer, 2, SocketFlags.None, ipep);
                             }
@@ -477,7 +477,7 @@ namespace SYVEZA
                 data.detect = false;
 
                 buffer[0] = 0xFF;
-                buffer[1] = (byte)(QuickConfigVerb.QC_Ident);
+                buffer[1] = (byte)(QuickConfigVerb.QC_ClientIdent);
 
                 BitConverter.GetBytes(data.serverchallenge).CopyTo(buffer, 2);
 
@@ -502,7 +502,7 @@ namespace SYVEZA
                 data.detect = led;
 
                 buffer[0] = 0xFF;
-                buffer[1] = (byte)(QuickConfigVerb.QC_Ident);
+                buffer[1] = (byte)(QuickConfigVerb.QC_ClientIdent);
 
                 BitConverter.GetBytes(data.serverchallenge).CopyTo(buffer, 2);
 
@@ -530,7 +530,7 @@ namespace SYVEZA
             if (database.TryGetValue(ip, out data))
             {
                 buffer[0] = 0xFF;
-                buffer[1] = (byte)(QuickConfigVerb.QC_Serial);	// Set data
+                buffer[1] = (byte)(QuickConfigVerb.QC_ClientSerial);	// Set data
 
                 int position = 2;
 
@@ -598,7 +598,7 @@ namespace SYVEZA
             if (database.TryGetValue(ip, out data))
             {
                 buffer[0] = 0xFF;
-                buffer[1] = (byte)(QuickConfigVerb.QC_Reset);
+                buffer[1] = (byte)(QuickConfigVerb.QC_ClientReset);
 
                 int position = 2;
 
@@ -659,7 +659,7 @@ namespace SYVEZA
             if (database.TryGetValue(ip, out data))
             {
                 buffer[0] = 0xFF;
-                buffer[1] = (byte)(QuickConfigVerb.QC_Confset);	// Set data
+                buffer[1] = (byte)(QuickConfigVerb.QC_ClientConfigSet);	// Set data
 
                 int position = 2;
 
@@ -725,7 +725,7 @@ namespace SYVEZA
             if (database.TryGetValue(ip, out data))
             {
                 buffer[0] = 0xFF;
-                buffer[1] = (byte)(QuickConfigVerb.QC_Dynset);	// write to dyn area
+                buffer[1] = (byte)(QuickConfigVerb.QC_ClientDynSet);	// write to dyn area
 
                 int position = 2;
 
@@ -792,7 +792,7 @@ namespace SYVEZA
             if (database.TryGetValue(ip, out data))
             {
                 buffer[0] = 0xFF;
-                buffer[1] = (byte)(QuickConfigVerb.QC_Confread);	// read config
+                buffer[1] = (byte)(QuickConfigVerb.QC_ClientConfigRead);	// read config
 
                 int position = 2;
 
@@ -845,7 +845,7 @@ namespace SYVEZA
             if (database.TryGetValue(ip, out data))
             {
                 buffer[0] = 0xFF;
-                buffer[1] = (byte)(QuickConfigVerb.QC_Dynread);	// read dynamic area
+                buffer[1] = (byte)(QuickConfigVerb.QC_ClientDynRead);	// read dynamic area
 
                 int position = 2;
 
@@ -898,7 +898,7 @@ namespace SYVEZA
             if (database.TryGetValue(ip, out data))
             {
                 buffer[0] = 0xFF;
-                buffer[1] = (byte)(QuickConfigVerb.QC_Password);	// Set data
+                buffer[1] = (byte)(QuickConfigVerb.QC_ClientPassword);	// Set data
 
                 int position = 2;
 
@@ -969,7 +969,7 @@ namespace SYVEZA
             if (database.TryGetValue(ip, out data))
             {
                 buffer[0] = 0xFF;
-                buffer[1] = (byte)(QuickConfigVerb.QC_Init);	// Set data
+                buffer[1] = (byte)(QuickConfigVerb.QC_ClientInit);	// Set data
 
                 int position = 2;
 
