@@ -220,7 +220,8 @@ namespace SYVEZA
 
         public QC()
         {
-            sock.IOControl(-1744830452, new Byte[] { 0 }, new Byte[] { 0 });
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+                sock.IOControl(-1744830452, new Byte[] { 0 }, new Byte[] { 0 });
 
             sock.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Broadcast, 1);
             sock.Bind(new IPEndPoint(IPAddress.Any, 0));
@@ -429,6 +430,7 @@ namespace SYVEZA
 
 
                             data.lastticks = DateTime.Now.Ticks;
+                            if (!isnew && data.serial != ByteArrayToHexString(serial, "", false)) deviceSerialChanged(data.ipendpoint.Address, data.serial, ByteArrayToHexString(serial, "", false));
                             data.serial = ByteArrayToHexString(serial, "", false);
 
 
