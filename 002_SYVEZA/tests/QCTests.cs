@@ -284,15 +284,21 @@ namespace SYVEZA.Tests
         }
 
         [Fact]
-        public void UnloadStopsSearching()
+        public void UnloadStopsSearchingAndClosesTheSocket()
         {
             Board board = Found(13);
+            EndPoint searcher = board.Searcher;
             qc.QC_Unload();
             Thread.Sleep(200);
             int searches = board.Searches;
+            int changes = Count("changed " + board.Address);
 
             Thread.Sleep(2500);
             Assert.Equal(searches, board.Searches);
+            board.SendInfo(searcher);
+            Thread.Sleep(500);
+            Assert.Equal(changes, Count("changed " + board.Address));
+            Assert.Equal(1, Count("added " + board.Address));
             qc = null;
         }
     }

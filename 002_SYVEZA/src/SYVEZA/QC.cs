@@ -240,7 +240,6 @@ namespace SYVEZA
             {
                 if (sock != null)
                 {
-                    sock.DisconnectAsync(null);
                     sock.Close();
                     sock = null;
                 }
