@@ -107,17 +107,17 @@ namespace SYVEZA.Tests
             foreach (Board board in new Board[] { a, b })
             {
                 IPAddress ip = board.Address;
-                Assert.Equal("ESP8266", qc.InfoModelName(ip));
-                Assert.Equal(3, qc.InfoVersion(ip));
-                Assert.Equal("ESP8266_3", qc.InfoFullModel(ip));
+                Assert.Equal(board.ModelName, qc.InfoModelName(ip));
+                Assert.Equal(board.Version, qc.InfoVersion(ip));
+                Assert.Equal(board.ModelName + "_" + board.Version, qc.InfoFullModel(ip));
                 Assert.Equal(BitConverter.ToString(board.Serial).Replace("-", ""), qc.InfoSerial(ip));
                 Assert.Equal(board.Built, qc.InfoBuilt(ip));
                 Assert.Equal(board.Name, qc.InfoName(ip));
-                Assert.Equal("", qc.InfoServer(ip));
-                Assert.Equal("", qc.InfoBackup(ip));
-                Assert.Equal("", qc.InfoAgentId(ip));
-                Assert.Equal("", qc.InfoPUK(ip));
-                Assert.Equal("", qc.InfoInstance(ip));
+                Assert.Equal(board.Server, qc.InfoServer(ip));
+                Assert.Equal(board.Backup, qc.InfoBackup(ip));
+                Assert.Equal(board.AgentId, qc.InfoAgentId(ip));
+                Assert.Equal(board.Puk, qc.InfoPUK(ip));
+                Assert.Equal(board.Instance, qc.InfoInstance(ip));
                 Assert.Matches("^[0-9]s$", qc.InfoRunning(ip));
                 Assert.False(qc.InfoPasswordProtected(ip));
                 Assert.True(board.Acks > 0);
