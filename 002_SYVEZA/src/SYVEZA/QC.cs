@@ -429,8 +429,9 @@ namespace SYVEZA
 
 
                             data.lastticks = DateTime.Now.Ticks;
-                            if (!isnew && data.serial != ByteArrayToHexString(serial, "", false)) deviceSerialChanged(data.ipendpoint.Address, data.serial, ByteArrayToHexString(serial, "", false));
-                            data.serial = ByteArrayToHexString(serial, "", false);
+                            String newserial = ByteArrayToHexString(serial, "", false);
+                            if (!isnew && data.serial != newserial) deviceSerialChanged(data.ipendpoint.Address, data.serial, newserial);
+                            data.serial = newserial;
 
 
                             if (data.detect)
