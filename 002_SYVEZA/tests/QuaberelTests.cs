@@ -14,12 +14,13 @@ namespace SYVEZA.Tests
         [Fact]
         public void ArgumentsTakeEveryFormAndKeepTheFirstValue()
         {
-            Arguments args = new Arguments(new string[] { "-a=b", "--c:\"d e\"", "/f", "'g'", "-flag", "-a=second", "stray", "/last" });
+            Arguments args = new Arguments(new string[] { "-a=b", "--c:\"d e\"", "/f", "'g'", "-flag", "-a=second", "stray", "-path", "C:\\dir", "/last" });
 
             Assert.Equal("b", args["a"]);
             Assert.Equal("d e", args["c"]);
             Assert.Equal("g", args["f"]);
             Assert.Equal("true", args["flag"]);
+            Assert.Equal("C:\\dir", args["path"]);
             Assert.Equal("true", args["last"]);
             Assert.Null(args["stray"]);
         }

@@ -22,6 +22,8 @@ namespace QUABEREL
             {
                 // Look for new parameters (-,/ or --) and a possible enclosed value (=,:)
                 Parts = Spliter.Split(Txt, 3);
+                // Text that starts with no parameter mark is a value, even with a colon in it
+                if (Parts[0] != "") Parts = new string[] { Txt };
 
                 switch (Parts.Length)
                 {
