@@ -17,6 +17,7 @@ namespace SYVEZA
         
         private Socket sock = new Socket(AddressFamily.InterNetwork, System.Net.Sockets.SocketType.Dgram, ProtocolType.Udp);
         private Byte[] buffer = new Byte[BUFFER_SIZE];
+        private Byte[] recvbuffer = new Byte[BUFFER_SIZE];
         private EndPoint ep = new IPEndPoint(IPAddress.Any, 0);
 
         private evtDeviceAdded deviceAdded = (IPAddress ip) => { };
@@ -226,7 +227,7 @@ namespace SYVEZA
             sock.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Broadcast, 1);
             sock.Bind(new IPEndPoint(IPAddress.Any, 0));
 
-            sock.BeginReceiveFrom(buffer, 0, BUFFER_SIZE, SocketFlags.None, ref ep, new AsyncCallback(AsyncReceiveFromCallback), null);
+            sock.BeginReceiveFrom(recvbuffer, 0, BUFFER_SIZE, SocketFlags.None, ref ep, new AsyncCallback(AsyncReceiveFromCallback), null);
 
             timeout1s = new System.Timers.Timer(1000);
             timeout1s.Elapsed += new ElapsedEventHandler(OnTimedEvent);
@@ -259,8 +260,7 @@ namespace SYVEZA
         }
         private void OnTimedEvent(Object source, ElapsedEventArgs e)
         {
-            buffer[0] = 0xFF;
-            buffer[1] = 0x10; // Search
+            Byte[] search = new Byte[] { 0xFF, 0x10 }; // Search
 
             NetworkInterface[] AllNics = NetworkInterface.GetAllNetworkInterfaces();
             foreach (NetworkInterface nic in AllNics)
@@ -274,8 +274,8 @@ namespace SYVEZA
                             ((BitConverter.ToUInt32(ip.Address.GetAddressBytes(), 0) & BitConverter.ToUInt32(ip.IPv4Mask.GetAddressBytes(), 0)) | (~BitConverter.ToUInt32(ip.IPv4Mask.GetAddressBytes(), 0)))
                             )
                             );
-                        sock.SendTo(buffer, 2, SocketFlags.None, new IPEndPoint(broadcastip, 10162));
-                        sock.SendTo(buffer, 2, SocketFlags.None, new IPEndPoint(broadcastip, 162));
+                        sock.SendTo(search, 2, SocketFlags.None, new IPEndPoint(broadcastip, 10162));
+                        sock.SendTo(search, 2, SocketFlags.None, new IPEndPoint(broadcastip, 162));
                     }
                 }
             }
@@ -304,6 +304,7 @@ namespace SYVEZA
         public delegate void DelegateFormAsyncReceiveFromCallback(IAsyncResult ar);
         private void AsyncReceiveFromCallback(IAsyncResult ar)
         {
+            Byte[] buffer = recvbuffer; // the receive has its own buffer, apart from the one the commands build in
             Socket current = sock;
             if (current == null) return;
 
