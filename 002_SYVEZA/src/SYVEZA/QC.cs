@@ -5,6 +5,7 @@ using System.Net.Sockets;
 using System.Threading;
 using System.Timers;
 using System.Collections.Generic;
+using System.Collections.Concurrent;
 using System.Text;
 
 namespace SYVEZA
@@ -163,7 +164,7 @@ namespace SYVEZA
             public long lastticks;
             public long timeout;
         }
-        private Dictionary<IPAddress, QCData> database = new Dictionary<IPAddress, QCData>();
+        private ConcurrentDictionary<IPAddress, QCData> database = new ConcurrentDictionary<IPAddress, QCData>();
 
         private static int QuickGetHexVal(char hex)
         {
@@ -293,7 +294,7 @@ namespace SYVEZA
                     else
                     {
                         deviceRemoved(data.ipendpoint.Address);
-                        database.Remove(data.ipendpoint.Address);
+                        database.TryRemove(data.ipendpoint.Address, out _);
                         break;
                     }
                 }
@@ -395,7 +396,7 @@ namespace SYVEZA
                                 data.fullmodel = modelname + "_" + version.ToString();
                                 data.built = built;
 
-                                database.Add(data.ipendpoint.Address, data);
+                                database.TryAdd(data.ipendpoint.Address, data);
 
                                 isnew = true;
                             }
@@ -1081,8 +1082,9 @@ namespace SYVEZA
 
         public IPAddress[] List()
         {
-            IPAddress[] list = new IPAddress[database.Keys.Count];
-            database.Keys.CopyTo(list, 0);
+            ICollection<IPAddress> keys = database.Keys;
+            IPAddress[] list = new IPAddress[keys.Count];
+            keys.CopyTo(list, 0);
             return list;
         }
 
