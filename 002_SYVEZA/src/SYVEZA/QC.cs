@@ -445,14 +445,26 @@ namespace SYVEZA
 
                                 buffer[6] = 0x1;	// SEG7 LED
 
-                                sock.SendTo(buffer, 7, SocketFlags.None, data.ipendpoint);
+                                try
+                                {
+                                    current.SendTo(buffer, 7, SocketFlags.None, data.ipendpoint);
+                                }
+                                catch (ObjectDisposedException)
+                                {
+                                }
                             }
                             else
                             {
                                 buffer[0] = 0xFF;
                                 buffer[1] = (byte)QuickConfigVerb.QC_ClientISeeYou;
 
-                                sock.SendTo(buffer, 2, SocketFlags.None, ipep);
+                                try
+                                {
+                                    current.SendTo(buffer, 2, SocketFlags.None, ipep);
+                                }
+                                catch (ObjectDisposedException)
+                                {
+                                }
                             }
 
                             if (isnew)
@@ -470,7 +482,13 @@ namespace SYVEZA
                 }
             }
 
-            sock.BeginReceiveFrom(buffer, 0, BUFFER_SIZE, SocketFlags.None, ref ep, new AsyncCallback(AsyncReceiveFromCallback), null);
+            try
+            {
+                current.BeginReceiveFrom(buffer, 0, BUFFER_SIZE, SocketFlags.None, ref ep, new AsyncCallback(AsyncReceiveFromCallback), null);
+            }
+            catch (ObjectDisposedException)
+            {
+            }
         }
 
         public bool IdentOnce(IPAddress ip)
