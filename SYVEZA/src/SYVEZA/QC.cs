@@ -275,8 +275,8 @@ namespace SYVEZA
                             ((BitConverter.ToUInt32(ip.Address.GetAddressBytes(), 0) & BitConverter.ToUInt32(ip.IPv4Mask.GetAddressBytes(), 0)) | (~BitConverter.ToUInt32(ip.IPv4Mask.GetAddressBytes(), 0)))
                             )
                             );
-                        sock.SendTo(search, 2, SocketFlags.None, new IPEndPoint(broadcastip, 10162));
-                        sock.SendTo(search, 2, SocketFlags.None, new IPEndPoint(broadcastip, 162));
+                        sock.SendTo(search, 2, SocketFlags.None, new IPEndPoint(broadcastip, AllModelConfig.ConfigPort1));
+                        sock.SendTo(search, 2, SocketFlags.None, new IPEndPoint(broadcastip, AllModelConfig.ConfigPort2));
                     }
                 }
             }
@@ -1268,12 +1268,10 @@ namespace SYVEZA
 
         uint CalcChallenge(String ModelName, byte Version, uint challenge, uint challengekey)
         {
-            const uint key = 2550049738;
-
-            uint ret = challenge & key;
-            ret *= key;
+            uint ret = challenge & AllModelConfig.clientchallenge;
+            ret *= AllModelConfig.clientchallenge;
             ret += challenge;
-            ret *= 2560050525;
+            ret *= AllModelConfig.serverchallenge;
 
             return ret;
         }
