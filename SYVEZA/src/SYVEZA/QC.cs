@@ -168,8 +168,7 @@ namespace SYVEZA
 
         private static int QuickGetHexVal(char hex)
         {
-            int val = (int)hex;
-            return val - (val < 58 ? 48 : 55);
+            return hex - (hex < 58 ? 48 : 55);
         }
         public static Byte[] HexStringToByteArray(string hex, bool forwardnull = true)
         {
@@ -564,7 +563,6 @@ namespace SYVEZA
                 position += 4;
 
                 String password = "";
-                password = "";
                 if (!String.IsNullOrEmpty(adminpasswd))
                 {
                     password = adminpasswd;
@@ -632,7 +630,6 @@ namespace SYVEZA
                 position += 4;
 
                 String password = "";
-                password = "";
                 if (!String.IsNullOrEmpty(passwd))
                 {
                     password = passwd;
@@ -693,7 +690,6 @@ namespace SYVEZA
                 position += 4;
 
                 String password = "";
-                password = "";
                 if (!String.IsNullOrEmpty(passwd))
                 {
                     password = passwd;
@@ -759,7 +755,6 @@ namespace SYVEZA
                 position += 4;
 
                 String password = "";
-                password = "";
                 if (!String.IsNullOrEmpty(passwd))
                 {
                     password = passwd;
@@ -932,7 +927,6 @@ namespace SYVEZA
                 position += 4;
 
                 String password = "";
-                password = "";
                 if (!String.IsNullOrEmpty(passwd))
                 {
                     password = passwd;
@@ -942,7 +936,6 @@ namespace SYVEZA
                 position += 10;
 
                 String newpassword = "";
-                newpassword = "";
                 if (!String.IsNullOrEmpty(newpasswd))
                 {
                     newpassword = newpasswd;
@@ -1003,7 +996,6 @@ namespace SYVEZA
                 position += 4;
 
                 String password = "";
-                password = "";
                 if (!String.IsNullOrEmpty(passwd))
                 {
                     password = passwd;
@@ -1013,7 +1005,6 @@ namespace SYVEZA
                 position += 10;
 
                 String keyserver = "";
-                keyserver = "";
                 if (!String.IsNullOrEmpty(server))
                 {
                     keyserver = server;
@@ -1023,7 +1014,6 @@ namespace SYVEZA
                 position += 48;
 
                 String newbackup = "";
-                newbackup = "";
                 if (!String.IsNullOrEmpty(backup))
                 {
                     newbackup = backup;
@@ -1033,7 +1023,6 @@ namespace SYVEZA
                 position += 48;
 
                 String newpuk = "";
-                newpuk = "";
                 if (!String.IsNullOrEmpty(puk))
                 {
                     newpuk = puk;
@@ -1044,7 +1033,6 @@ namespace SYVEZA
                 position += 8;
 
                 String newinstance = "";
-                newinstance = "";
                 if (!String.IsNullOrEmpty(instance))
                 {
                     newinstance = instance;
@@ -1055,7 +1043,6 @@ namespace SYVEZA
                 position += 48;
 
                 String newagentid = "";
-                newagentid = "";
                 if (!String.IsNullOrEmpty(agentid))
                 {
                     newagentid = agentid;
