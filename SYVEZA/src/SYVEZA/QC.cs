@@ -400,7 +400,7 @@ namespace SYVEZA
                                 isnew = true;
                             }
 
-                            data.passwordprotected = (passwordprotected == 0 ? false : true);
+                            data.passwordprotected = passwordprotected != 0;
                             data.name = name;
                             data.agentid = agentid;
                             data.puk = puk;
@@ -504,7 +504,7 @@ namespace SYVEZA
 
                 buffer[6] = 0x1;	// SEG7 LED
 
-                return sock.SendTo(buffer, 7, SocketFlags.None, data.ipendpoint) == 7 ? true : false;
+                return sock.SendTo(buffer, 7, SocketFlags.None, data.ipendpoint) == 7;
             }
             else
             {
@@ -529,7 +529,7 @@ namespace SYVEZA
 
                 buffer[6] = led == false ? (byte)0 : (byte)1;	// SEG7 LED
 
-                return sock.SendTo(buffer, 7, SocketFlags.None, data.ipendpoint) == 7 ? true : false;
+                return sock.SendTo(buffer, 7, SocketFlags.None, data.ipendpoint) == 7;
             }
             else
             {
@@ -723,7 +723,7 @@ namespace SYVEZA
                         if (recv < 6) return false;
                         if (BitConverter.ToInt32(recvBuffer, 2) != taskid) return false;
                         Config = Encoding.ASCII.GetString(recvBuffer, 6, recv - 6);
-				        return (recvBuffer[1] != 0)?true:false;
+				        return recvBuffer[1] != 0;
                     }
                     catch
                     {
@@ -788,7 +788,7 @@ namespace SYVEZA
                         if (recv < 6) return false;
                         if (BitConverter.ToInt32(recvBuffer, 2) != taskid) return false;
                         Config = Encoding.ASCII.GetString(recvBuffer, 6, recv - 6);
-                        return (recvBuffer[1] != 0) ? true : false;
+                        return recvBuffer[1] != 0;
                     }
                     catch
                     {
