@@ -21,122 +21,10 @@ namespace SYVEZA
         private Byte[] recvbuffer = new Byte[BUFFER_SIZE];
         private EndPoint ep = new IPEndPoint(IPAddress.Any, 0);
 
-        private evtDeviceAdded deviceAdded = (IPAddress ip) => { };
-        private evtDeviceRemoved deviceRemoved = (IPAddress ip) => { };
-        private evtDeviceChanged deviceChanged = (IPAddress ip) => { };
-        private evtDeviceSerialChanged deviceSerialChanged = (IPAddress ip, String oldserial, String newserial) => { };
-
-        public event evtDeviceAdded DeviceAdded
-        {
-            add
-            {
-                evtDeviceAdded tmp = this.deviceAdded;
-                evtDeviceAdded sample;
-                do
-                {
-                    sample = tmp;
-                    var newDelegate = (evtDeviceAdded)Delegate.Combine(sample, value);
-                    tmp = System.Threading.Interlocked.CompareExchange(ref this.deviceAdded, newDelegate, sample);
-                }
-                while (tmp != sample);
-            }
-            remove
-            {
-                evtDeviceAdded tmp = this.deviceAdded;
-                evtDeviceAdded sample;
-                do
-                {
-                    sample = tmp;
-                    var newDelegate = (evtDeviceAdded)Delegate.Remove(sample, value);
-                    tmp = System.Threading.Interlocked.CompareExchange(ref this.deviceAdded, newDelegate, sample);
-                }
-                while (tmp !=sample);
-            }
-        }
-
-        public event evtDeviceRemoved DeviceRemoved
-        {
-            add
-            {
-                evtDeviceRemoved tmp = this.deviceRemoved;
-                evtDeviceRemoved sample;
-                do
-                {
-                    sample = tmp;
-                    var newDelegate = (evtDeviceRemoved)Delegate.Combine(sample, value);
-                    tmp = System.Threading.Interlocked.CompareExchange(ref this.deviceRemoved, newDelegate, sample);
-                }
-                while (tmp != sample);
-            }
-            remove
-            {
-                evtDeviceRemoved tmp = this.deviceRemoved;
-                evtDeviceRemoved sample;
-                do
-                {
-                    sample = tmp;
-                    var newDelegate = (evtDeviceRemoved)Delegate.Remove(sample, value);
-                    tmp = System.Threading.Interlocked.CompareExchange(ref this.deviceRemoved, newDelegate, sample);
-                }
-                while (tmp != sample);
-            }
-        }
-
-	    public event evtDeviceChanged DeviceChanged
-        {
-            add
-            {
-                evtDeviceChanged tmp = this.deviceChanged;
-                evtDeviceChanged sample;
-                do
-                {
-                    sample = tmp;
-                    var newDelegate = (evtDeviceChanged)Delegate.Combine(sample, value);
-                    tmp = System.Threading.Interlocked.CompareExchange(ref this.deviceChanged, newDelegate, sample);
-                }
-                while (tmp != sample);
-            }
-            remove
-            {
-                evtDeviceChanged tmp = this.deviceChanged;
-                evtDeviceChanged sample;
-                do
-                {
-                    sample = tmp;
-                    var newDelegate = (evtDeviceChanged)Delegate.Remove(sample, value);
-                    tmp = System.Threading.Interlocked.CompareExchange(ref this.deviceChanged, newDelegate, sample);
-                }
-                while (tmp != sample);
-            }
-        }
-
-	    public event evtDeviceSerialChanged DeviceSerialChanged
-        {
-            add
-            {
-                evtDeviceSerialChanged tmp = this.deviceSerialChanged;
-                evtDeviceSerialChanged sample;
-                do
-                {
-                    sample = tmp;
-                    var newDelegate = (evtDeviceSerialChanged)Delegate.Combine(sample, value);
-                    tmp = System.Threading.Interlocked.CompareExchange(ref this.deviceSerialChanged, newDelegate, sample);
-                }
-                while (tmp != sample);
-            }
-            remove
-            {
-                evtDeviceSerialChanged tmp = this.deviceSerialChanged;
-                evtDeviceSerialChanged sample;
-                do
-                {
-                    sample = tmp;
-                    var newDelegate = (evtDeviceSerialChanged)Delegate.Remove(sample, value);
-                    tmp = System.Threading.Interlocked.CompareExchange(ref this.deviceSerialChanged, newDelegate, sample);
-                }
-                while (tmp != sample);
-            }
-        }
+        public event evtDeviceAdded DeviceAdded = (IPAddress ip) => { };
+        public event evtDeviceRemoved DeviceRemoved = (IPAddress ip) => { };
+        public event evtDeviceChanged DeviceChanged = (IPAddress ip) => { };
+        public event evtDeviceSerialChanged DeviceSerialChanged = (IPAddress ip, String oldserial, String newserial) => { };
 
         private class QCData
         {
@@ -292,7 +180,7 @@ namespace SYVEZA
                     }
                     else
                     {
-                        deviceRemoved(data.ipendpoint.Address);
+                        DeviceRemoved(data.ipendpoint.Address);
                         database.TryRemove(data.ipendpoint.Address, out _);
                         break;
                     }
@@ -431,7 +319,7 @@ namespace SYVEZA
 
                             data.lastticks = DateTime.Now.Ticks;
                             String newserial = ByteArrayToHexString(serial, "", false);
-                            if (!isnew && data.serial != newserial) deviceSerialChanged(data.ipendpoint.Address, data.serial, newserial);
+                            if (!isnew && data.serial != newserial) DeviceSerialChanged(data.ipendpoint.Address, data.serial, newserial);
                             data.serial = newserial;
 
 
@@ -468,11 +356,11 @@ namespace SYVEZA
 
                             if (isnew)
                             {
-                                deviceAdded(data.ipendpoint.Address);
+                                DeviceAdded(data.ipendpoint.Address);
                             }
                             else
                             {
-                                deviceChanged(data.ipendpoint.Address);
+                                DeviceChanged(data.ipendpoint.Address);
                             }
                         }
                         break;
